@@ -166,8 +166,13 @@ namespace SmsconService
             }
             catch (Exception ex)
             {
-                string log = "客户端" + obj.socket.RemoteEndPoint + "已经中断连接\r\n"+ex.Message+"\r\n";
-                EndSocket(obj.socket, log);
+                //停止服务时连接已关闭，RemoteEndPoint会抛出异常
+                try
+                {
+                    string log = "客户端" + obj.socket.RemoteEndPoint + "已经中断连接\r\n"+ex.Message+"\r\n";
+                    EndSocket(obj.socket, log);
+                }
+                catch { }
             }
         }
         
@@ -234,9 +239,10 @@ namespace SmsconService
 
             if (s != null)
             {
-                s.Close();//关闭
+                //先中止监听线程，再关闭：先关闭会让监听线程在已关闭的socket上空转报错
                 if (td != null)
                     td.Abort();
+                s.Close();//关闭
             }
             serviceState = false;
         }

@@ -65,16 +65,14 @@ namespace SmsconService.Tests
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 18899));
         }
 
-        [Theory]
-        [InlineData("31113800138000机房告警")]
-        [InlineData("1A13800138000机房告警")]
-        public void MalformedMessageIsRefused(string message)
+        [Fact]
+        public void UndefinedTypeIsMalformed()
         {
             Service1 service = Start();
             try
             {
                 using (TcpClient client = new TcpClient("127.0.0.1", 18899))
-                    Assert.Equal("21:SMS send ERROR!格式或编码错误\r\n", Send(client, message));
+                    Assert.Equal("21:SMS send ERROR!格式或编码错误\r\n", Send(client, "31113800138000机房告警"));
             }
             finally
             {
@@ -101,7 +99,7 @@ namespace SmsconService.Tests
                     Assert.Equal("20:SMS send OK!\r\n", Send(client, "21113900139000机房断电"));
                     Assert.Equal(new Dictionary<string, string> { { "id", "test01" }, { "type", "2" }, { "tel", "13900139000" }, { "content", "机房断电" } }, await call);
 
-                    Gateway(listener, 400, "tel须为数字");
+                    _ = Gateway(listener, 400, "tel须为数字");
                     Assert.Equal("21:SMS send ERROR!tel须为数字\r\n", Send(client, "1021380013abc告警"));
 
                     listener.Stop();

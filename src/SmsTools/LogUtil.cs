@@ -15,7 +15,9 @@ namespace SmsTools
             lock (locker)
             {
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), DateTime.Now.ToString("HH:mm:ss.fff") + " " + msg + "\r\n");
+                //共享打开：被中止的线程留下的句柄不挡住后来的写入
+                using (StreamWriter writer = new StreamWriter(new FileStream(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                    writer.Write(DateTime.Now.ToString("HH:mm:ss.fff") + " " + msg + "\r\n");
             }
         }
     }
