@@ -17,6 +17,7 @@ namespace SmsGateway
             //网关地址取自服务的配置文件
             string config = args.Length > 0 ? args[0] : "src/App.config";
             string url = XDocument.Load(config).Descendants("add").First(e => (string)e.Attribute("key") == "SmsUrl").Attribute("value").Value;
+            string outbox = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(config)), "outbox.txt");
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
@@ -46,7 +47,7 @@ namespace SmsGateway
                 {
                     answer = (++no).ToString();
                     string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + form["id"] + "\t" + form["type"] + "\t" + tel + "\t" + form["content"];
-                    File.AppendAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(config)), "outbox.txt"), line + "\n");
+                    File.AppendAllText(outbox, line + "\n");
                     Console.WriteLine(line);
                 }
                 byte[] bts = Encoding.UTF8.GetBytes(answer);
