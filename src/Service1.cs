@@ -81,8 +81,11 @@ namespace SmsconService
                     SmsTools.LogUtil.Log("连接服务端成功！\r\n本地IP:" + localIp + "，本地端口" + localPort);
                     //存入对象
                     string key=s2.RemoteEndPoint.ToString();
-                    if (!clientConnectionItems.ContainsKey(key))
-                        clientConnectionItems.Add(key, s2);
+                    lock (clientConnectionItems)
+                    {
+                        if (!clientConnectionItems.ContainsKey(key))
+                            clientConnectionItems.Add(key, s2);
+                    }
                     IPEndPoint clientep = s2.RemoteEndPoint as IPEndPoint;
                     //创建该连接线程
                     ParameterizedThreadStart threadStart = new ParameterizedThreadStart(recve);                    
@@ -185,7 +188,10 @@ namespace SmsconService
         {
             try
             {
-                clientConnectionItems.Remove(s.RemoteEndPoint.ToString());
+                lock (clientConnectionItems)
+                {
+                    clientConnectionItems.Remove(s.RemoteEndPoint.ToString());
+                }
                 s.Close();
                 SmsTools.LogUtil.Log(log);
             }
@@ -217,24 +223,27 @@ namespace SmsconService
         /// </summary>
         private void StopSocket()
         {
-            if (clientConnectionItems != null && clientConnectionItems.Count > 0)
+            lock (clientConnectionItems)
             {
-                try
+                if (clientConnectionItems != null && clientConnectionItems.Count > 0)
                 {
-                    foreach (Socket s in clientConnectionItems.Values)
+                    try
                     {
-                        try
+                        foreach (Socket s in clientConnectionItems.Values)
                         {
-                            s.Shutdown(SocketShutdown.Both);
-                            s.Close();
+                            try
+                            {
+                                s.Shutdown(SocketShutdown.Both);
+                                s.Close();
+                            }
+                            catch { }
                         }
-                        catch { }
                     }
-                }
-                catch { }
+                    catch { }
 
-                //清除缓存
-                clientConnectionItems.Clear();
+                    //清除缓存
+                    clientConnectionItems.Clear();
+                }
             }
 
             if (s != null)
