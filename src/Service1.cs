@@ -86,7 +86,6 @@ namespace SmsconService
                         if (!clientConnectionItems.ContainsKey(key))
                             clientConnectionItems.Add(key, s2);
                     }
-                    IPEndPoint clientep = s2.RemoteEndPoint as IPEndPoint;
                     //创建该连接线程
                     ParameterizedThreadStart threadStart = new ParameterizedThreadStart(recve);                    
                     Thread thread = new Thread(threadStart);
