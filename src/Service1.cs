@@ -76,9 +76,9 @@ namespace SmsconService
                 {
                     //如果监听到连接请求
                     s2 = s.Accept();
-                    IPAddress localIp = (s2.RemoteEndPoint as IPEndPoint).Address;
-                    int localPort = (s2.RemoteEndPoint as IPEndPoint).Port;
-                    SmsTools.LogUtil.Log("连接服务端成功！\r\n本地IP:" + localIp + "，本地端口" + localPort);
+                    IPAddress clientIp = (s2.RemoteEndPoint as IPEndPoint).Address;
+                    int clientPort = (s2.RemoteEndPoint as IPEndPoint).Port;
+                    SmsTools.LogUtil.Log("连接服务端成功！\r\n本地IP:" + clientIp + "，本地端口" + clientPort);
                     //存入对象
                     string key=s2.RemoteEndPoint.ToString();
                     lock (clientConnectionItems)
